@@ -42,7 +42,7 @@ FROM (
 	FOR XML PATH('OrderData'), ROOT('OrderHeader')
 ) AS tab(xmldata)
 ) AS outerTab(xmldata)
-CROSS APPLY xmldata.nodes('OrderHeaders/OrderData') AS q(n)";
+CROSS APPLY xmldata.nodes('OrderHeader/OrderData') AS q(n)";
 
         public QueryWorker()
         {
@@ -66,11 +66,6 @@ CROSS APPLY xmldata.nodes('OrderHeaders/OrderData') AS q(n)";
             catch (Exception)
             {
             
-            }
-            //let main thread know we're done
-            if (WorkCompleted != null)
-            {
-                WorkCompleted(this);
             }
         }
         public void JoinThread()
@@ -98,6 +93,11 @@ CROSS APPLY xmldata.nodes('OrderHeaders/OrderData') AS q(n)";
                         while (dr.Read())
                         { }
                 }
+            }
+            //let main thread know we're done
+            if (WorkCompleted != null)
+            {
+                WorkCompleted(this);
             }
             
         }
