@@ -44,7 +44,7 @@ FROM Sales.SalesOrderHeader";
             
             // Each worker's queue is filled before StartWork, so its thread never sees a partly
             // filled queue.
-            for (int workers = 0; workers < maxworkers; workers++)
+            for (int workers = 0, count = maxworkers; workers < count; workers++)
             {
                 QueryWorker qw = new QueryWorker();
 	            
@@ -55,7 +55,7 @@ FROM Sales.SalesOrderHeader";
                 }
                 
                 //add any remainder items to our last worker
-                if (workers == maxworkers - 1)
+                if (workers == count - 1)
                 {
                     while (Accounts.Count > 0)
                     {
