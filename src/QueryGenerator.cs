@@ -86,7 +86,7 @@ FROM Sales.SalesOrderHeader";
         void qw_WorkCompleted(object sender)
         {
             //count our finished threads
-            maxworkers--;
+            Interlocked.Decrement(ref maxworkers);
         }
 
         
